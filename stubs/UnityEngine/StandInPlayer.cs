@@ -186,14 +186,15 @@ namespace UnityEngine
             for (float t = 0f; t < seconds - 1e-4f; t += dt) Frame(dt);
         }
 
-        /// <summary>Clears the world and the clocks for the next run.</summary>
+        /// <summary>
+        /// Clears the world for the next run. The clocks go on, as a process's do, so timestamps that
+        /// code keeps in statics stay in the past.
+        /// </summary>
         public static void Reset()
         {
             foreach (var o in Object.s_live.ToList()) o.m_destroyed = true;
             Object.s_live.Clear();
             s_destroys.Clear();
-            Time.s_time = Time.s_fixedTime = Time.s_unscaledTime = Time.s_deltaTime = 0f;
-            Time.s_frame = 0;
             Physics.ResetWorld();
         }
 
