@@ -20,6 +20,7 @@ namespace FMOD
 
     sealed class SoundData
     {
+        public string name;
         public MODE mode;
         public double lengthMs;
         public bool released;
@@ -136,7 +137,7 @@ namespace FMOD
             if (!File.Exists(name)) return RESULT.ERR_FILE_NOTFOUND;
             double length = WaveLengthMs(File.ReadAllBytes(name));
             if (length < 0) return RESULT.ERR_FORMAT;
-            sound.d = new SoundData { mode = mode, lengthMs = length };
+            sound.d = new SoundData { name = name, mode = mode, lengthMs = length };
             return RESULT.OK;
         }
 
@@ -164,10 +165,17 @@ namespace FMOD
             s.channels.RemoveAll(c => !c.Live());
             var d = new ChannelData { sound = s, mode = s.mode, paused = paused, mark = UnityEngine.Time.unscaledTime };
             s.channels.Add(d);
+            StandInFmod.Played.Add(s.name);
             channel.d = d;
             return RESULT.OK;
         }
     }
+}
+
+// The stand-in's own record (FMOD keeps none): the file of every sound played, in order.
+public static class StandInFmod
+{
+    public static readonly List<string> Played = new List<string>();
 }
 
 namespace FMOD.Studio

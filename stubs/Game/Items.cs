@@ -151,7 +151,7 @@ namespace HeldItems
         void OnState(ItemUseState prev, ItemUseState next)
         {
             if (next == ItemUseState.Combat && _held.IsOwner) _held.SetState(ItemUseState.Using);
-            else if (next == ItemUseState.Using && _held.IsServerInitialized && vehicle != null) StartCoroutine(Ride());
+            else if (next == ItemUseState.Using && _held.IsServerInitialized && vehicle != null) _held.StartCoroutine(Ride());
         }
 
         IEnumerator Ride()

@@ -50,7 +50,7 @@ public static class StandInGame
     public static void Boot()
     {
         StandInPlayer.Reset();
-        Mods.Clear(); Damage.Clear(); Flashes.Clear(); ModPrefabRegistry.Prefabs.Clear();
+        Mods.Clear(); Damage.Clear(); Flashes.Clear(); StandInFmod.Played.Clear(); ModPrefabRegistry.Prefabs.Clear();
         StandInPlayer.LayerNames[GroundLayer] = "Ground";
         StandInPlayer.LayerNames[DestructibleLayer] = "Destructible";
         StandInPlayer.LayerNames[CharacterLayer] = "Character";

@@ -1,6 +1,7 @@
-// Stand-in for Unity's physics: colliders as world bounds (spheres as spheres), rigidbodies, ray and
-// sphere casts and overlaps with layer masks and trigger rules, ignore pairs and the layer matrix, and a
-// plain step: gravity, velocity, resting on static tops, OnCollisionEnter for newly touching pairs.
+// Stand-in for Unity's physics: colliders as world bounds (spheres as spheres; casts meet a turned box in
+// its own frame), rigidbodies, ray and sphere casts and overlaps with layer masks and trigger rules, ignore
+// pairs and the layer matrix, and a plain step: gravity, velocity, resting on static tops (a turned box's
+// surface), OnCollisionEnter for newly touching pairs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -70,7 +71,11 @@ namespace UnityEngine
         internal virtual bool Cast(Vector3 o, Vector3 d, float r, float max, out float t, out Vector3 n)
         {
             var b = World();
-            Vector3 lo = b.min - Vector3.one * r, hi = b.max + Vector3.one * r;
+            return Slab(o, d, b.min - Vector3.one * r, b.max + Vector3.one * r, max, out t, out n);
+        }
+
+        internal static bool Slab(Vector3 o, Vector3 d, Vector3 lo, Vector3 hi, float max, out float t, out Vector3 n)
+        {
             float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
             int axis = -1;
             t = 0f; n = Vector3.zero;
@@ -95,6 +100,17 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
         internal override Bounds World() => Box(center, size);
+        // Cast in the box's own frame, so a turned box is a slope to rays.
+        internal override bool Cast(Vector3 o, Vector3 d, float r, float max, out float t, out Vector3 n)
+        {
+            var q = transform.rotation;
+            var inv = Quaternion.Inverse(q);
+            var s = Vector3.Scale(size, transform.lossyScale) * 0.5f;
+            var half = new Vector3(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z)) + Vector3.one * r;
+            bool hit = Slab(inv * (o - transform.TransformPoint(center)), inv * d, -half, half, max, out t, out n);
+            n = q * n;
+            return hit;
+        }
     }
 
     public class CapsuleCollider : Collider
@@ -175,8 +191,10 @@ namespace UnityEngine
             if ((constraints & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0f;
             transform.position += v * dt;
             m_moved = v;
-            // A static collider under the centre of one of ours that we sank into lifts us onto its top.
+            // A static collider under the centre of one of ours that we sank into lifts us onto its top
+            // (its surface under that centre when there is one, as on a slope).
             float lift = 0f;
+            var normal = Vector3.up;
             for (int i = 0; i < solid.Count; i++)
             {
                 if (bodies[i] != this) continue;
@@ -185,15 +203,22 @@ namespace UnityEngine
                 {
                     if (bodies[j] != null || Physics.Ignored(solid[i], solid[j])) continue;
                     var g = solid[j].bounds;
+                    var above = new Vector3(b.center.x, g.max.y + 1f, b.center.z);
+                    bool over = solid[j].Cast(above, Vector3.down, 0f, float.PositiveInfinity, out float t, out Vector3 n);
+                    float top = over ? above.y - t : g.max.y;
                     if (b.min.x < g.max.x && b.max.x > g.min.x && b.min.z < g.max.z && b.max.z > g.min.z
-                        && b.min.y < g.max.y && b.center.y >= g.max.y)
-                        lift = Mathf.Max(lift, g.max.y - b.min.y);
+                        && b.min.y < top && b.center.y >= top && top - b.min.y > lift)
+                    {
+                        lift = top - b.min.y;
+                        normal = over ? n : Vector3.up;
+                    }
                 }
             }
+            // Resting keeps no velocity into the surface.
             if (lift > 0f)
             {
                 transform.position += new Vector3(0f, lift, 0f);
-                v.y = Mathf.Max(v.y, 0f);
+                v -= normal * Mathf.Min(0f, Vector3.Dot(v, normal));
             }
             m_velocity = v;
         }
