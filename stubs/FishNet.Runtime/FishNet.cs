@@ -78,16 +78,10 @@ namespace FishNet.Managing.Server
         int _nextClient, _nextObject;
         public NetworkManager NetworkManager { get; internal set; }
         public bool Started { get; private set; }
-        public List<NetworkConnection> Clients { get; } = new List<NetworkConnection>();
 
         public bool StartConnection() { if (Started) return false; Started = true; return true; }
 
-        internal NetworkConnection Connect(bool local)
-        {
-            var c = new NetworkConnection(_nextClient++, local);
-            Clients.Add(c);
-            return c;
-        }
+        internal NetworkConnection Connect(bool local) => new NetworkConnection(_nextClient++, local);
 
         public void Spawn(GameObject go, NetworkConnection ownerConnection = null)
         {
@@ -117,7 +111,6 @@ namespace FishNet.Managing.Timing
         float _lastTick;
         public event Action OnPreTick, OnPostTick;
         public event Action<float> OnPrePhysicsSimulation;
-        public uint Tick { get; private set; }
 
         void Awake() => Physics.simulationMode = SimulationMode.Script;
         void OnDestroy() => Physics.simulationMode = SimulationMode.FixedUpdate;
@@ -125,7 +118,6 @@ namespace FishNet.Managing.Timing
         void FixedUpdate()
         {
             float delta = Time.fixedDeltaTime;
-            Tick++;
             _lastTick = Time.fixedTime;
             OnPreTick?.Invoke();
             OnPrePhysicsSimulation?.Invoke(delta);

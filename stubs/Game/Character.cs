@@ -114,7 +114,6 @@ namespace Character
     public class RagdollController : MonoBehaviour
     {
         public bool IsRagdoll { get; private set; }
-        public Vector3 RagdollVelocity { get; private set; }
         public bool IsAnyLeapState => GetComponentInParent<CharacterMovementController>().Inputs.Leap;
 
         public void SetRagdoll(bool ragdoll, Item item)
@@ -124,11 +123,7 @@ namespace Character
             if (ragdoll) GetComponentInParent<StatusEffectController>().RemoveWhere(e => e.RemoveIfRagdolled);
         }
 
-        public void SetRagdollVelocity(Vector3 velocity)
-        {
-            RagdollVelocity = velocity;
-            GetComponentInParent<CharacterMovementController>().CharacterMotor.BaseVelocity = velocity;
-        }
+        public void SetRagdollVelocity(Vector3 velocity) => GetComponentInParent<CharacterMovementController>().CharacterMotor.BaseVelocity = velocity;
     }
 
     public class RagdollJoint : MonoBehaviour { }

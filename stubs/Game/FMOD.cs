@@ -11,7 +11,6 @@ using System.Text;
 namespace FMOD
 {
     public enum RESULT { OK, ERR_FILE_NOTFOUND, ERR_FORMAT, ERR_INVALID_HANDLE, ERR_NEEDS3D }
-    public enum TIMEUNIT : uint { MS = 1 }
 
     [Flags]
     public enum MODE : uint { DEFAULT = 0, LOOP_OFF = 1, LOOP_NORMAL = 2, _2D = 8, _3D = 0x10, CREATESAMPLE = 0x100 }
@@ -55,13 +54,6 @@ namespace FMOD
         SoundData Live => d != null && !d.released ? d : null;
         public bool hasHandle() => d != null;
 
-        public RESULT getLength(out uint length, TIMEUNIT unit)
-        {
-            var s = Live;
-            length = s != null ? (uint)s.lengthMs : 0;
-            return Channel.R(s);
-        }
-
         public RESULT release()
         {
             var s = Live;
@@ -89,24 +81,13 @@ namespace FMOD
         public RESULT setVolume(float volume) { var c = Live; if (c != null) c.volume = volume; return R(c); }
         public RESULT getVolume(out float volume) { var c = Live; volume = c?.volume ?? 0f; return R(c); }
         public RESULT setPitch(float pitch) { var c = Live; if (c != null) c.pitch = pitch; return R(c); }
-        public RESULT getPitch(out float pitch) { var c = Live; pitch = c?.pitch ?? 0f; return R(c); }
         public RESULT setPaused(bool paused) { var c = Live; if (c != null) c.paused = paused; return R(c); }
-        public RESULT getPaused(out bool paused) { var c = Live; paused = c != null && c.paused; return R(c); }
         public RESULT setMode(MODE mode) { var c = Live; if (c != null) c.mode = mode; return R(c); }
-        public RESULT getMode(out MODE mode) { var c = Live; mode = c?.mode ?? MODE.DEFAULT; return R(c); }
 
         public RESULT set3DAttributes(ref VECTOR pos, ref VECTOR vel)
         {
             var c = Live; var r = R3D(c);
             if (r == RESULT.OK) { c.position = pos; c.velocity = vel; }
-            return r;
-        }
-
-        public RESULT get3DAttributes(out VECTOR pos, out VECTOR vel)
-        {
-            var c = Live; var r = R3D(c);
-            pos = r == RESULT.OK ? c.position : default;
-            vel = r == RESULT.OK ? c.velocity : default;
             return r;
         }
 
@@ -117,13 +98,6 @@ namespace FMOD
             return r;
         }
 
-        public RESULT get3DMinMaxDistance(out float mindistance, out float maxdistance)
-        {
-            var c = Live; var r = R3D(c);
-            mindistance = r == RESULT.OK ? c.minDistance : 0f;
-            maxdistance = r == RESULT.OK ? c.maxDistance : 0f;
-            return r;
-        }
     }
 
     public struct System

@@ -351,7 +351,6 @@ namespace UnityEngine
             StandInPlayer.Advance(c);
             return c;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.m_done = true; m_routines.Remove(routine); } }
         public void StopAllCoroutines() { foreach (var c in m_routines) c.m_done = true; m_routines.Clear(); }
     }
 }

@@ -39,7 +39,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(StandInPlayer.LayerNames, layerName);
-        public static string LayerToName(int layer) => (uint)layer < 32 ? StandInPlayer.LayerNames[layer] : "";
     }
 
     public abstract class Collider : Component
@@ -248,7 +247,6 @@ namespace UnityEngine
         public GameObject gameObject => rigidbody != null ? rigidbody.gameObject : collider.gameObject;
         public Transform transform => gameObject.transform;
         public Vector3 relativeVelocity { get; internal set; }
-        public int contactCount => 1;
         public ContactPoint GetContact(int index) => index == 0 ? m_contact : throw new ArgumentOutOfRangeException(nameof(index));
     }
 

@@ -73,9 +73,7 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string value) { if (string.IsNullOrEmpty(value)) m_tags.Remove(tag); else m_tags[tag] = value; }
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => m_tags.TryGetValue(tag, out var v) ? v : defaultValue;
         public void SetShaderPassEnabled(string passName, bool enabled) { if (enabled) m_offPasses.Remove(passName); else m_offPasses.Add(passName); }
-        public bool GetShaderPassEnabled(string passName) => !m_offPasses.Contains(passName);
         // -1 means the shader's own queue; the game's URP shaders use Geometry (2000).
         public int renderQueue { get => m_queue >= 0 ? m_queue : 2000; set => m_queue = value; }
     }
@@ -164,7 +162,6 @@ namespace UnityEngine
             m_subMeshes[submesh] = (int[])triangles.Clone();
             if (calculateBounds) RecalculateBounds();
         }
-        public int[] GetTriangles(int submesh) => (int[])m_subMeshes[submesh].Clone();
 
         bool Valid(int[] t)
         {

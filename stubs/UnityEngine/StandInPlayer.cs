@@ -295,7 +295,6 @@ namespace UnityEngine
         {
             readonly List<UnityAction<T0, T1>> m_calls = new List<UnityAction<T0, T1>>();
             public void AddListener(UnityAction<T0, T1> call) => m_calls.Add(call);
-            public void RemoveListener(UnityAction<T0, T1> call) => m_calls.Remove(call);
             public void Invoke(T0 a, T1 b) { foreach (var c in m_calls.ToArray()) c(a, b); }
         }
         public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
