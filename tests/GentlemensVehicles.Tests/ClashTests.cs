@@ -29,7 +29,9 @@ public class ClashTests : World
         Logged("hamster_ball: clash hamster_ball:Rider");
         Logged("shell cracked by a clash (1/3)");
         Assert.Equal(1, parked.Bumps);
+        // The rammed driver's shove sends its ball on, away from the other.
         Logged("hamster_ball: clash shove");
+        Assert.True(parked.transform.position.z > 14f);
         Assert.DoesNotContain(StandInGame.Damage, d => d.victim == parked.Rider);
     }
 
