@@ -108,22 +108,7 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        [NonSerialized] bool m_ownMesh;
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh
-        {
-            get
-            {
-                if (!m_ownMesh || sharedMesh == null)
-                {
-                    var m = sharedMesh == null ? new Mesh() : Instantiate(sharedMesh);
-                    if (sharedMesh != null) m.name = sharedMesh.name + " Instance";
-                    sharedMesh = m; m_ownMesh = true;
-                }
-                return sharedMesh;
-            }
-            set { sharedMesh = value; m_ownMesh = true; }
-        }
     }
 
     public sealed class Mesh : Object
@@ -134,14 +119,8 @@ namespace UnityEngine
 
         public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set => m_vertices = (Vector3[])value.Clone(); }
         public Vector3[] normals { get => (Vector3[])m_normals.Clone(); set => m_normals = (Vector3[])value.Clone(); }
-        public Vector2[] uv { get => (Vector2[])m_uv.Clone(); set => m_uv = (Vector2[])value.Clone(); }
         public int vertexCount => m_vertices.Length;
         public Bounds bounds { get; set; }
-        public int[] triangles
-        {
-            get => m_subMeshes.SelectMany(t => t).ToArray();
-            set { if (Valid(value)) { m_subMeshes = new List<int[]> { (int[])value.Clone() }; RecalculateBounds(); } }
-        }
         public int subMeshCount
         {
             get => m_subMeshes.Count;

@@ -156,9 +156,9 @@ namespace UnityEngine
         {
             Time.s_frame++;
             Time.s_unscaledTime += dt;
-            float target = Time.s_time + dt;
+            double target = Time.s_time + dt;
             Starts();
-            while (Time.s_fixedTime + Time.fixedDeltaTime <= target + 1e-5f)
+            while (Time.s_fixedTime + Time.fixedDeltaTime <= target + 1e-6)
             {
                 Time.s_fixedTime += Time.fixedDeltaTime;
                 Time.s_time = Time.s_fixedTime;
@@ -171,9 +171,9 @@ namespace UnityEngine
             Time.s_deltaTime = dt;
             Starts();
             Each(c => c.Update);
-            Resume(c => c.m_wait == Coroutine.Wait.Frame ? c.m_frame < Time.s_frame : c.m_wait == Coroutine.Wait.Seconds && Time.s_time >= c.m_until);
+            Resume(c => c.m_wait == Coroutine.Wait.Frame ? c.m_frame < Time.s_frame : c.m_wait == Coroutine.Wait.Seconds && Time.time >= c.m_until);
             Each(c => c.LateUpdate);
-            foreach (var d in s_destroys.Where(d => d.at <= Time.s_time + 1e-5f).ToList())
+            foreach (var d in s_destroys.Where(d => d.at <= Time.time + 1e-5f).ToList())
             {
                 s_destroys.Remove(d);
                 if (d.obj != null) d.obj.DestroyNow();
@@ -188,10 +188,13 @@ namespace UnityEngine
 
         /// <summary>
         /// Clears the world for the next run. The clocks go on, as a process's do, so timestamps that
-        /// code keeps in statics stay in the past.
+        /// code keeps in statics stay in the past; they jump to the next whole second but one, so every
+        /// run starts with its frames and fixed steps in the same step.
         /// </summary>
         public static void Reset()
         {
+            Time.s_time = Time.s_fixedTime = Math.Floor(Time.s_time) + 2.0;
+            Time.s_unscaledTime = Math.Floor(Time.s_unscaledTime) + 2.0;
             foreach (var o in Object.s_live.ToList()) o.m_destroyed = true;
             Object.s_live.Clear();
             s_destroys.Clear();
@@ -246,12 +249,14 @@ namespace UnityEngine
 
     public static class Time
     {
-        internal static float s_time, s_deltaTime, s_fixedTime, s_unscaledTime;
+        // Kept in double, as the engine does, so that long runs step as evenly as short ones.
+        internal static double s_time, s_fixedTime, s_unscaledTime;
+        internal static float s_deltaTime;
         internal static int s_frame;
-        public static float time => s_time;
+        public static float time => (float)s_time;
         public static float deltaTime => s_deltaTime;
-        public static float fixedTime => s_fixedTime;
-        public static float unscaledTime => s_unscaledTime;
+        public static float fixedTime => (float)s_fixedTime;
+        public static float unscaledTime => (float)s_unscaledTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount => s_frame;
     }

@@ -139,8 +139,8 @@ public class SteamrollerTests : World
         var pin = Assert.Single(Effects(victim, Effect.Ragdoll));
         Assert.Same(item, pin.Item);
         Assert.Equal(1.6f, pin.EndTime - pin.StartTime, 3);
-        Assert.Equal(1, Crunches);
         Run(1.55f);
+        Assert.Equal(1, Crunches);
         Assert.Empty(Effects(victim, Effect.Squash));
         Run(0.1f);
         var squash = Assert.Single(Effects(victim, Effect.Squash));
