@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Animancer
 {
-    public enum FadeMode { FixedSpeed, FixedDuration, FromStart }
+    public enum FadeMode { FixedSpeed, FixedDuration }
 
     public abstract class AnimancerNode
     {
@@ -28,9 +28,6 @@ namespace Animancer
     public class AnimancerState : AnimancerNode
     {
         public AnimationClip Clip { get; internal set; }
-        public float Time { get; set; }
-
-        internal override void Update(float dt) { base.Update(dt); Time += dt; }
     }
 
     public class AnimancerLayer : AnimancerNode
@@ -39,12 +36,11 @@ namespace Animancer
         public AnimancerState CurrentState { get; private set; }
 
         // Fades the clip's state in and every other state out. FixedSpeed: fadeDuration is the time a
-        // whole 0 to 1 fade would take; FromStart also restarts the state.
+        // whole 0 to 1 fade would take.
         public AnimancerState Play(AnimationClip clip, float fadeDuration, FadeMode mode)
         {
             var state = m_states.Find(s => s.Clip == clip);
             if (state == null) m_states.Add(state = new AnimancerState { Clip = clip });
-            if (mode == FadeMode.FromStart) state.Time = 0f;
             foreach (var s in m_states)
             {
                 float target = s == state ? 1f : 0f;

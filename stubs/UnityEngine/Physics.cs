@@ -229,8 +229,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public struct ContactPoint
@@ -243,9 +241,6 @@ namespace UnityEngine
     {
         internal ContactPoint m_contact;
         public Collider collider { get; internal set; }
-        public Rigidbody rigidbody { get; internal set; }
-        public GameObject gameObject => rigidbody != null ? rigidbody.gameObject : collider.gameObject;
-        public Transform transform => gameObject.transform;
         public Vector3 relativeVelocity { get; internal set; }
         public ContactPoint GetContact(int index) => index == 0 ? m_contact : throw new ArgumentOutOfRangeException(nameof(index));
     }
@@ -385,9 +380,9 @@ namespace UnityEngine
                     if (n == Vector3.zero) n = Vector3.up;
                     Vector3 va = ra != null ? ra.Impact : Vector3.zero, vb = rb != null ? rb.Impact : Vector3.zero;
                     enters.Add((ra != null ? ra.gameObject : a.gameObject, new Collision
-                        { collider = b, rigidbody = rb, relativeVelocity = va - vb, m_contact = new ContactPoint { point = p, normal = n } }));
+                        { collider = b, relativeVelocity = va - vb, m_contact = new ContactPoint { point = p, normal = n } }));
                     enters.Add((rb != null ? rb.gameObject : b.gameObject, new Collision
-                        { collider = a, rigidbody = ra, relativeVelocity = vb - va, m_contact = new ContactPoint { point = p, normal = -n } }));
+                        { collider = a, relativeVelocity = vb - va, m_contact = new ContactPoint { point = p, normal = -n } }));
                 }
             s_touching = now;
             foreach (var (to, what) in enters)

@@ -124,15 +124,11 @@ namespace UnityEngine
     {
         public static RenderTexture active { get; set; }
 
-        RenderTexture() { }
-        public RenderTexture(int width, int height, int depth) { Resize(width, height); this.depth = depth; }
-
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
+        RenderTexture(int width, int height) { Resize(width, height); }
 
         // No pool: a released temporary is destroyed.
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default,
-            RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default) => new RenderTexture(width, height, depthBuffer) { format = format };
+            RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default) => new RenderTexture(width, height);
         public static void ReleaseTemporary(RenderTexture temp)
         {
             if (active == temp) active = null;
