@@ -205,6 +205,13 @@ namespace Vehicles
     public class SimpleVehicle : NetworkBehaviour
     {
         public float Duration { get; private set; } = 10f;
+
+        // A despawned or destroyed vehicle's status effects end on every character, as when they time out.
+        void OnDestroy()
+        {
+            foreach (var fx in FindObjectsByType<StatusEffectController>(FindObjectsSortMode.None))
+                fx.RemoveWhere(e => ReferenceEquals(e.Owner, this));
+        }
     }
 }
 

@@ -226,4 +226,31 @@ public class SteamrollerTests : World
         Assert.False(behind.Destructed);
         Logged("steamroller: smashed 1 destructible piece(s)");
     }
+
+    [Fact]
+    public void AfterGettingOutEarlyTheNextRideAndTrailGoOn()
+    {
+        Play();
+        var c = Ride("hamster_ball", Vector3.zero, Vector2.zero);
+        Run(1.5f);
+        StandInGame.SetInputs(c, Vector2.zero, true, false);
+        Run(1.5f);
+        Logged("hamster_ball: ended (got out)");
+        var held = c.GetComponentInChildren<HeldItem>();
+        Assert.Equal((CoreCharacterController.ItemUseState.Idle, 0), (held.UseState, c.statusEffectController.StatusEffects.Collection.Count));
+        StandInGame.SetInputs(c, Vector2.zero, false, false);
+        StandInGame.Give(c, Item);
+        StandInGame.Use(c);
+        Until(() => Count("steamroller: driving (rider Rider)") > 0);
+        Run(2f);
+        StandInGame.SetInputs(c, Vector2.zero, false, true);
+        Run(0.5f);
+        Logged("steamroller: ended (got out)");
+        Assert.Equal(0, Count("ended (new vehicle)"));
+        StandInGame.SetInputs(c, Forward, false, false);
+        StandInGame.Give(c, "light_cycle");
+        StandInGame.Use(c);
+        Run(1f);
+        Logged("light_cycle: trail on for Rider");
+    }
 }
