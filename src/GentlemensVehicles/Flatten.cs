@@ -218,6 +218,9 @@ namespace GentlemensVehicles
                     _live[i]._id = id;
                     // Still being held down, so the peel is off: the next press is starting a new flat.
                     _live[i]._peelAt = -1f;
+                    // A new press times and sounds from its own start.
+                    _live[i]._t = 0f;
+                    _live[i]._flapPlayed = _live[i]._peelPlayed = false;
                     return;
                 }
             // A new holder for each victim. Init adds it to _live, so the next Begin finds it.
@@ -275,7 +278,7 @@ namespace GentlemensVehicles
         /// </summary>
         private float _t;
 
-        // Each beat plays exactly once.
+        // Each beat plays once per press: Begin clears the two sound flags for a new one.
         private bool _flapPlayed;
         private bool _peelPlayed;
         private bool _logged;
@@ -560,7 +563,7 @@ namespace GentlemensVehicles
 
         private void LateUpdate()
         {
-            if (_c == null || _root == null) return;
+            if (_c == null) return;
             float k = Lie();
             // A dead or ragdolled victim is left to the game, and their view is restored.
             bool rag = false;
@@ -571,6 +574,8 @@ namespace GentlemensVehicles
             // Clamped so that lift and scale never go negative during the overshoot, while the
             // rotation below uses the unclamped k.
             float pl = Mathf.Clamp01(k);
+            // With no model root only the view is squashed.
+            if (_root == null) { Squish(1 - 0.55f * pl); return; }
             _basePos = _root.localPosition;
             _baseRot = _root.localRotation;
             _baseScale = _root.localScale;

@@ -274,8 +274,9 @@ namespace GentlemensVehicles
                     bc = go.AddComponent<BoxCollider>(); _cols[i] = bc;
                 }
                 float low = Mathf.Min(a.y, b.y);
-                // Centred at half the height above the lower end point.
-                var mid = (a + b) * .5f; mid.y = low + h * .5f;
+                // Centred so that it runs from the lower end point to the wall top over the higher
+                // one, the span that Touch tests.
+                var mid = (a + b) * .5f; mid.y = low + (h + Mathf.Abs(a.y - b.y)) * .5f;
                 bc.transform.position = mid;
                 bc.transform.rotation = Quaternion.LookRotation(d.normalized, Vector3.up);
                 // 0.2 m thick; the height also spans the drop between the ends, and the 0.1 m
