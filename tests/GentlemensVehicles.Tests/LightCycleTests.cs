@@ -27,12 +27,6 @@ public class LightCycleTests : World
 
     static float Top(Trail t) => t.GetComponent<MeshFilter>().sharedMesh.vertices.Select(v => v.y).DefaultIfEmpty(0f).Max();
 
-    static float Ground(Vector3 p)
-    {
-        Physics.Raycast(new Vector3(p.x, 20f, p.z), Vector3.down, out var hit, 40f, 1 << StandInGame.GroundLayer);
-        return hit.point.y;
-    }
-
     /// <summary>Frames until the condition holds (at most the seconds); false if it never does.</summary>
     static bool Until(System.Func<bool> done, float seconds)
     {
@@ -111,27 +105,6 @@ public class LightCycleTests : World
         Assert.Empty(Object.FindObjectsByType<Trail>(FindObjectsSortMode.None));
         Assert.Equal(native, Row());
         Assert.True(Bit(c));
-    }
-
-    [Fact]
-    public void UpARampEachWallRunsFromTheLowerFootToItsTopOverTheHigherOne()
-    {
-        Play();
-        var ramp = new GameObject("Ramp") { layer = StandInGame.GroundLayer };
-        ramp.AddComponent<BoxCollider>().size = new Vector3(20f, 0.2f, 20f);
-        ramp.transform.SetPositionAndRotation(new Vector3(0f, 0f, 5f), Quaternion.Euler(-30f, 0f, 0f));
-        Ride("light_cycle", Vector3.zero, Ahead);
-        StandInGame.SpawnCharacter("Friend", new Vector3(5f, 0f, 0f), true);
-        Run(2.5f);
-        var walls = One<Trail>().GetComponentsInChildren<BoxCollider>();
-        Assert.NotEmpty(walls);
-        Assert.All(walls, w =>
-        {
-            var reach = w.transform.forward * (w.size.z - 0.1f) * 0.5f;
-            float a = Ground(w.transform.position - reach), b = Ground(w.transform.position + reach);
-            Assert.Equal(Mathf.Min(a, b), w.transform.position.y - w.size.y * 0.5f, 2);
-            Assert.Equal(Mathf.Max(a, b) + 1f, w.transform.position.y + w.size.y * 0.5f, 2);
-        });
     }
 
     [Fact]

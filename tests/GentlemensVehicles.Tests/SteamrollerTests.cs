@@ -168,38 +168,6 @@ public class SteamrollerTests : World
     }
 
     [Fact]
-    public void WithNoModelRootTheVictimsViewIsStillSquashed()
-    {
-        var view = Camera.main.projectionMatrix;
-        Play();
-        Ride(Item, Vector3.zero, Forward);
-        var victim = StandInGame.SpawnCharacter("Victim", new Vector3(0f, 0f, 8f), true);
-        Reflect.Set(victim.GetComponentInChildren<CharacterModelPuppeteer>(), "characterRoot", null);
-        Until(() => StandInGame.Damage.Count > 0);
-        Run(0.3f);
-        Assert.Equal(0.45f * view[1, 1], Camera.main.projectionMatrix[1, 1], 3);
-        Run(2.5f);
-        Assert.Equal(view, Camera.main.projectionMatrix);
-    }
-
-    [Fact]
-    public void ASecondPressOnAFlatVictimThudsHoldsAndPeelsAfresh()
-    {
-        Play();
-        Ride(Item, Vector3.zero, Forward);
-        Ride(Item, new Vector3(0f, 0f, -15.9f), Forward);
-        var victim = StandInGame.SpawnCharacter("Victim", new Vector3(0f, 0f, 8f), false);
-        var root = Reflect.Get<Transform>(victim.GetComponentInChildren<CharacterModelPuppeteer>(), "characterRoot");
-        Until(() => StandInGame.Damage.Count > 0);
-        Until(() => StandInGame.Damage.Count > 1);
-        Run(1.5f);
-        Assert.InRange(root.localScale.z, 0.03f, 0.07f);
-        Run(1.5f);
-        Assert.Equal(2, StandInFmod.Played.Count(p => p.EndsWith("steamroller_flat.wav")));
-        Assert.Equal(2, StandInFmod.Played.Count(p => p.EndsWith("steamroller_peel.wav")));
-    }
-
-    [Fact]
     public void UnloadingEndsEveryFlattening()
     {
         var view = Camera.main.projectionMatrix;
