@@ -31,13 +31,13 @@ namespace GentlemensVehicles
         public static readonly VehicleSpec Spec = new VehicleSpec
         {
             Tag = "hamster_ball",
-            Duration = 12f, MaxSpeed = 13f,
-            CentreHeight = 1.15f,
+            Duration = HamsterBall.Duration, MaxSpeed = HamsterBall.MaxSpeed,
+            CentreHeight = R,
             // The radius itself, with no extra gap, so the ball sits on the ground.
-            Radius = 1.15f,
+            Radius = R,
             Mass = 1f,
             Shielded = true,
-            HitSpeedCap = 13f * 1.5f,
+            HitSpeedCap = HamsterBall.MaxSpeed * 1.5f,
             MaxRise = 7f,
             PopUp = 6.5f, PopCarry = 0.45f, PopCarryMax = 6f,
             ClashGap = 0.3f, ClashCooldown = 0.6f, ClashMinClosing = 3f,
@@ -67,7 +67,7 @@ namespace GentlemensVehicles
             // The item's model is built at radius 0.32.
             Item = wb.Model(BuildModel(0.32f), true)
                 .Icon("icons/items/hamsterball.png")
-                .SpawnChance(OverBleed)
+                .SpawnChance(0.6f)
                 .Register();
 
             // Undo everything on unload.
@@ -119,7 +119,7 @@ namespace GentlemensVehicles
                 Vector3.one * (2 * r), VehicleFx.Glass(ShellColor, 0.15f));
             shell.name = "Shell";
             // Two rings of box segments around the shell, each segment turned along the ring's tangent.
-            Material ringMat = AGDKit.Models.Material(RimColor, null, OverBleed, 0f, default(Color), null);
+            Material ringMat = AGDKit.Models.Material(RimColor, null, 0.6f, 0f, default(Color), null);
             // 24 segments make each step 15 degrees.
             const int segs = 24;
             for (int meridian = 0; meridian < 2; meridian++)
@@ -133,13 +133,13 @@ namespace GentlemensVehicles
                         : new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0f);
                     // Each segment is 0.27r long. Example: at r = 0.32 one step of arc is 2π ×
                     // 0.32 / 24 ≈ 0.084 and a segment is 0.086 long, so the segments just meet.
-                    GameObject r0 = VehicleCore.Prim(PrimitiveType.Cube, root.transform, dir * r,
+                    GameObject segment = VehicleCore.Prim(PrimitiveType.Cube, root.transform, dir * r,
                         new Vector3(r * 0.27f, r * 0.06f, r * 0.06f), ringMat);
                     Vector3 tan = meridian == 0
                         ? new Vector3(-Mathf.Sin(a), 0f, Mathf.Cos(a))
                         : new Vector3(-Mathf.Sin(a), Mathf.Cos(a), 0f);
                     // Turns the segment's long x axis onto the ring's tangent.
-                    r0.transform.localRotation = Quaternion.FromToRotation(Vector3.right, tan);
+                    segment.transform.localRotation = Quaternion.FromToRotation(Vector3.right, tan);
                 }
             }
             // A disc on each side of the shell along Z.

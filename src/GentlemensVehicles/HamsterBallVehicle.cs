@@ -36,14 +36,14 @@ namespace GentlemensVehicles
         protected override void OnSpawned()
         {
             Live.Add(this);
-            GameObject shell = HamsterBall.BuildModel(1.15f);
+            GameObject shell = HamsterBall.BuildModel(HamsterBall.R);
             _shell = shell.transform;
             _shell.SetParent(transform, false);
-            // Raised by the same 1.15 passed as the model size, which Animate also uses as the
+            // Raised by the same R passed as the model size, which Animate also uses as the
             // rolling radius.
-            _shell.localPosition = new Vector3(0f, 1.15f, 0f);
+            _shell.localPosition = new Vector3(0f, HamsterBall.R, 0f);
             _shellRot = _shell.rotation;
-            Sfx.Play("sounds/hamsterball_pop.wav", transform.position + Vector3.up * 1.15f, 0.8f, 1.25f);
+            Sfx.Play("sounds/hamsterball_pop.wav", transform.position + Vector3.up * HamsterBall.R, 0.8f, 1.25f);
             // The loop starts silent; Animate raises its volume with speed.
             _rumble = Sfx.PlayLoop("sounds/hamsterball_roll.wav", transform.position, 0f, 4f, 40f);
         }
@@ -65,8 +65,6 @@ namespace GentlemensVehicles
             _shell.gameObject.SetActive(false);
         }
 
-        const float TopSpeed = 19.5f;
-
         protected override void Drive(float dt)
         {
             Vector2 move = ReadMove();
@@ -82,27 +80,27 @@ namespace GentlemensVehicles
                 0.35f, -1, QueryTriggerInteraction.Ignore);
             Vector3 cur = _rb.linearVelocity; cur.y = 0f;
             float spd = cur.magnitude;
-            float grip = grounded ? 1f : 0.35f;
+            float grip = grounded ? 1f : HamsterBall.AirControl;
             // Speed above 13, for example after a collision, is not cut at once. On the ground the
             // ceiling sheds 60% of the excess per second, so 18 m/s at dt 0.02 allows 18 − 5 × 0.6
             // × 0.02 = 17.94. In the air, the current speed is kept.
-            float ceiling = Mathf.Max(13f, spd);
-            if (grounded && spd > 13f) ceiling = spd - (spd - 13f) * 0.6f * dt;
+            float ceiling = Mathf.Max(HamsterBall.MaxSpeed, spd);
+            if (grounded && spd > HamsterBall.MaxSpeed) ceiling = spd - (spd - HamsterBall.MaxSpeed) * HamsterBall.OverBleed * dt;
             if (want.sqrMagnitude > 0.01f)
             {
                 // Steering against the current motion accelerates 1.6 times harder, 41.6 instead
                 // of 26 m/s². At rest, cur.normalized is zero and the dot is 0, so there is no
                 // extra push.
                 float boost = Vector3.Dot(cur.normalized, want.normalized) < 0f ? 1.6f : 1f;
-                cur += want * 26f * boost * grip * dt;
+                cur += want * HamsterBall.Accel * boost * grip * dt;
             }
             else if (grounded && !Clashing)
             {
                 // Coasting on the ground slows the ball by 2.5 × speed per second, at most 3 m/s².
                 // This is skipped while Clashing.
-                cur -= cur.normalized * Mathf.Min(spd * 2.5f, 3f) * dt;
+                cur -= cur.normalized * Mathf.Min(spd * HamsterBall.Brake, HamsterBall.CoastMax) * dt;
             }
-            ceiling = Mathf.Min(ceiling, TopSpeed);
+            ceiling = Mathf.Min(ceiling, HamsterBall.TopSpeed);
             if (cur.magnitude > ceiling) cur = cur.normalized * ceiling;
             // Only horizontal velocity is replaced; vertical velocity is kept, apart from the
             // MaxRise clamp below.
@@ -126,15 +124,15 @@ namespace GentlemensVehicles
                 Vector3 f = new Vector3(_vel.x, 0f, _vel.z).normalized;
                 // The smash sphere, radius 1.3, sits ahead of the centre by 0.2 + 0.1 × speed and
                 // pushes debris forward and slightly up with 8 + speed.
-                VehicleBreak.Sphere(Centre + f * (0.2f + speed * 0.1f), 1.3f,
-                    (f + Vector3.up * 0.3f).normalized * (8f + speed), "hamster_ball");
+                VehicleBreak.Sphere(Centre + f * (0.2f + speed * HamsterBall.BreakLead), 1.3f,
+                    (f + Vector3.up * 0.3f).normalized * (HamsterBall.BreakForce + speed), "hamster_ball");
             }
             // Below 4.5 m/s breakables are still smashed, but nobody is bumped.
-            if (speed < 4.5f) return;
+            if (speed < HamsterBall.BumpMinSpeed) return;
             Vector3 centre = Centre;
             foreach (CoreCharacterController c in VehicleCore.Chars())
             {
-                if (!CanHit(c, 3f)) continue;
+                if (!CanHit(c, HamsterBall.BumpCooldown)) continue;
                 Vector3 at = c.transform.position + Vector3.up * 0.9f;
                 // 2.89 is 1.7 squared: a character is hit when the point 0.9 above its position
                 // lies within 1.7 of the centre.
@@ -143,7 +141,7 @@ namespace GentlemensVehicles
                 Bump(c, speed, at - centre);
                 // The count rises after Bump, which is why Bump logs _bumps + 1. The third bump
                 // ends the ball and stops the loop.
-                if (++_bumps >= 3) { End("shell cracked"); return; }
+                if (++_bumps >= HamsterBall.MaxBumps) { End("shell cracked"); return; }
             }
         }
 
@@ -151,14 +149,14 @@ namespace GentlemensVehicles
         // being crushed or rammed or is too slow; a lighter vehicle ramming it hard cracks the shell.
         protected override void OnClash(RiddenVehicle other, float mine, float theirs, bool rammed)
         {
-            if (other.Spec.Mass >= 3f * Spec.Mass)
+            if (other.Spec.Mass >= HamsterBall.HeavyRatio * Spec.Mass)
             {
-                if (other.Crushes(Centre) || rammed || mine < 4.5f) return;
+                if (other.Crushes(Centre) || rammed || mine < HamsterBall.BumpMinSpeed) return;
                 CoreCharacterController c = other.Rider;
-                if (!CanHit(c, 3f)) return;
+                if (!CanHit(c, HamsterBall.BumpCooldown)) return;
                 MarkHit(c);
                 Bump(c, mine, c.transform.position + Vector3.up * 0.9f - Centre);
-                if (++_bumps >= 3) End("shell cracked");
+                if (++_bumps >= HamsterBall.MaxBumps) End("shell cracked");
             }
             else if (rammed && theirs >= 4.5f) Crack("clash");
         }
@@ -168,8 +166,8 @@ namespace GentlemensVehicles
             // Once the ball is ending, further cracks are ignored, so the count and log stop.
             if (_ending) return;
             _bumps++;
-            Kit.Log("hamster_ball: " + this.Who() + " shell cracked by a " + why + " (" + _bumps + "/" + 3 + ")");
-            if (_bumps >= 3) End("shell cracked");
+            Kit.Log("hamster_ball: " + this.Who() + " shell cracked by a " + why + " (" + _bumps + "/" + HamsterBall.MaxBumps + ")");
+            if (_bumps >= HamsterBall.MaxBumps) End("shell cracked");
         }
 
         // Throws the character mostly along the ball's travel and a little away from its centre,
@@ -177,25 +175,25 @@ namespace GentlemensVehicles
         void Bump(CoreCharacterController c, float speed, Vector3 offset)
         {
             // v runs from 0 at 4.5 m/s to 1 at 13 m/s and only sets the lift.
-            float v = Mathf.InverseLerp(4.5f, 13f, speed);
+            float v = Mathf.InverseLerp(HamsterBall.BumpMinSpeed, HamsterBall.MaxSpeed, speed);
             float damage = BumpDamage(speed);
             Vector3 h = new Vector3(_vel.x, 0f, _vel.z).normalized;
             Vector3 dir = (h * 0.75f + new Vector3(offset.x, 0f, offset.z).normalized * 0.25f).normalized;
             // At 13 m/s the push is 14.3 along dir plus 8 up; at 4.5 m/s it is 4.95 plus 4 up.
-            Vector3 push = dir * speed * 1.1f + Vector3.up * (4f + 4f * v);
+            Vector3 push = dir * speed * HamsterBall.BumpKnock + Vector3.up * (4f + 4f * v);
             PlayerController p = null;
             // The rider's player is passed when it can be read; otherwise it stays null.
             try { p = _rider.Player; } catch (Exception) { }
             VehicleFx.Hurt(this, c, p, HamsterBall.Item, damage, push, "hamster_ball");
-            Kit.Log("hamster_ball: bump " + c.name + " at " + speed.ToString("0.0") + " m/s, " + damage + " dmg (" + (_bumps + 1) + "/" + 3 + ")");
+            Kit.Log("hamster_ball: bump " + c.name + " at " + speed.ToString("0.0") + " m/s, " + damage + " dmg (" + (_bumps + 1) + "/" + HamsterBall.MaxBumps + ")");
         }
 
         // Nothing up to 7 m/s, rising steeply to 20 at 18 m/s.
         public static float BumpDamage(float speed)
         {
             // At 12.5 m/s k is 0.5, and 20 × 0.5^2.5 ≈ 3.54 rounds to 4 damage.
-            float k = Mathf.InverseLerp(7f, 18f, speed);
-            return Mathf.Round(20f * Mathf.Pow(k, 2.5f));
+            float k = Mathf.InverseLerp(HamsterBall.DamageFrom, HamsterBall.DamageFull, speed);
+            return Mathf.Round(HamsterBall.DamageMax * Mathf.Pow(k, HamsterBall.DamagePow));
         }
 
         protected override void Animate(float speed)
@@ -208,7 +206,7 @@ namespace GentlemensVehicles
                 // Rolling without slipping: the distance this frame divided by the 1.15 radius
                 // gives the angle in radians, converted to degrees, about the horizontal axis
                 // perpendicular to travel.
-                float step = speed * Time.deltaTime / 1.15f * Mathf.Rad2Deg;
+                float step = speed * Time.deltaTime / HamsterBall.R * Mathf.Rad2Deg;
                 // Pre-multiplying applies the turn in world space, so it stays about the travel
                 // axis whatever the shell's current orientation.
                 _shellRot = Quaternion.AngleAxis(step, axis) * _shellRot;

@@ -41,7 +41,7 @@ namespace GentlemensVehicles
             // Capped at 13 m/s; both the drift and the half-velocity added to every piece come
             // from this capped value.
             _vel = Vector3.ClampMagnitude(vel, 13f);
-            float r = 1.15f;
+            float r = HamsterBall.R;
             _glass = VehicleFx.Glass(HamsterBall.ShellColor * 1.2f, 0.25f);
             _rim = Models.Material(HamsterBall.RimColor, null, 0.6f, 0f, default(Color), null);
             _flashM = VehicleFx.Glass(new Color(0.85f, 0.95f, 1f, 0.3f), 1f);
@@ -94,7 +94,7 @@ namespace GentlemensVehicles
         void Break()
         {
             _broken = true;
-            float r = 1.15f;
+            float r = HamsterBall.R;
             // Update has already moved transform to where the swollen ball drifted.
             Vector3 centre = transform.position;
             var girdles = new List<Transform>();
@@ -193,7 +193,7 @@ namespace GentlemensVehicles
                 float k = Mathf.Clamp01(pt / 0.18f);
                 // The flash grows to 1.7 times the shell size over 0.18 s while its alpha drops
                 // from 0.3 to 0.
-                _flash.localScale = Vector3.one * 2f * 1.15f * (1f + 0.7f * k);
+                _flash.localScale = Vector3.one * 2f * HamsterBall.R * (1f + 0.7f * k);
                 VehicleFx.SetAlpha(_flashM, 0.3f * (1f - k));
                 if (k >= 1f)
                 {
