@@ -112,7 +112,7 @@ namespace GentlemensVehicles
             Material glow = LightTrails.Glow(Cyan, 3f);
             var model = new ModelBuilder("LightCycleBaton");
             model.Cylinder(grip, new Vector3(0f, 0.15f, 0f), 0.3f, 0.045f);
-            model.Cylinder(glow, new Vector3(0f, 0.305f, 0f), 0.012f, Thick);
+            model.Cylinder(glow, new Vector3(0f, 0.305f, 0f), 0.012f, 0.05f);
             // Three rings at heights 0.11, 0.17 and 0.23 along the grip, all sharing the one glow
             // material.
             for (int i = 0; i < 3; i++)

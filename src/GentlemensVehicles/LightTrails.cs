@@ -221,7 +221,7 @@ namespace GentlemensVehicles
 				var solid = native && (!active || !_trails.TryGetValue(c, out t) || t == null || !t.Solid);
 				var mask = m.CollidableLayers.value;
 				var next = solid ? mask | bit : mask & ~bit;
-				if (next != mask) m.CollidableLayers = (LayerMask) next;
+				if (next != mask) m.CollidableLayers = next;
 				if (!active) _native.Remove(m);										// entry served its purpose
 			}
 			// Once no trail remains, every motor has already been given back its native bit above.
@@ -290,16 +290,16 @@ namespace GentlemensVehicles
 					// Example: the default radius of 0.35 gives a touch radius of 0.45, and an
 					// outer radius of 0.65 for the owner or 0.70 for remote characters.
 					var radius = r + 0.1f;
-					var grace = c.IsOwner ? 0.2f : 0.25f;
+					var grace = c.IsOwner ? LightCycle.TouchGap : LightCycle.HostTouchGap;
 					if (!t.Touch(prev, pos, radius, radius + grace, out a, out p)) continue;
 
 					// Cue and bounce at most once a second per wall and victim.
-					var ownKz = kv.Key;
-					var key = Key(ownKz, c);
+					var owner = kv.Key;
+					var key = Key(owner, c);
 					float last;
 					// Example: touches at 10.0 s and 10.6 s give a single cue, and the next cue
 					// can come only after 11.0 s.
-					if (!_touched.TryGetValue(key, out last) || now - last > 1f)
+					if (!_touched.TryGetValue(key, out last) || now - last > LightCycle.HitCooldown)
 					{
 						_touched[key] = now;
 
@@ -315,9 +315,9 @@ namespace GentlemensVehicles
 					if (!host) continue;
 					// The host checks its own clock even when the cue was skipped, so damage is at
 					// most once a second per pair.
-					if (_hit.TryGetValue(key, out last) && now - last <= 1f) continue;
+					if (_hit.TryGetValue(key, out last) && now - last <= LightCycle.HitCooldown) continue;
 					_hit[key] = now;
-					HostHurt(ownKz, c, a);
+					HostHurt(owner, c, a);
 				}
 			}
 		}
@@ -337,10 +337,10 @@ namespace GentlemensVehicles
 				var p = _pushes[c];
 				var t = Time.fixedTime - p.Start;
 				var m = c != null ? Motor(c) : null;
-				if (m == null || t > 0.35f || !Alive(c) || Ragdolled(c)) { (done = done ?? new List<CoreCharacterController>()).Add(c); continue; }
+				if (m == null || t > LightCycle.PushTime || !Alive(c) || Ragdolled(c)) { (done = done ?? new List<CoreCharacterController>()).Add(c); continue; }
 
 				// The normal component is topped up to the cap, never stacked on it.
-				var cap = 7f * (1f - t / 0.35f);
+				var cap = LightCycle.BouncePush * (1f - t / LightCycle.PushTime);
 				var n = p.N;
 				var nv = Vector3.Dot(m.BaseVelocity, n);
 				float accel = 0f;
@@ -351,7 +351,7 @@ namespace GentlemensVehicles
 				var add = nv < cap ? n * (cap - nv + (accel < cap ? accel : cap)) : Vector3.zero;
 				// Push is a struct, so the changed copy must be written back, or the lift would
 				// repeat on every tick.
-				if (!p.Lifted) { add += Vector3.up * 2.5f; p.Lifted = true; _pushes[c] = p; }
+				if (!p.Lifted) { add += Vector3.up * LightCycle.BounceLift; p.Lifted = true; _pushes[c] = p; }
 				if (add.sqrMagnitude > 0.0001f)
 				{
 					try { c.MovementController.AddVelocityImpulse(add); }
@@ -370,7 +370,7 @@ namespace GentlemensVehicles
 			try
 			{
 				victim.DealDamage(new CoreCharacterController.DamageSource {
-					Player = rider.Player, Item = LightCycle.Item, Damage = 9f,
+					Player = rider.Player, Item = LightCycle.Item, Damage = LightCycle.Damage,
 					IgnoreComboReduction = true });
 			}
 			catch (Exception e) { Kit.Warn("light_cycle: DealDamage failed: " + e.Message); }
@@ -563,9 +563,9 @@ namespace GentlemensVehicles
 			if (Layer >= 0)
 				foreach (var kv in _native)
 					if (kv.Key != null)
-						kv.Key.CollidableLayers = (LayerMask) (kv.Value
+						kv.Key.CollidableLayers = kv.Value
 							? kv.Key.CollidableLayers.value | (1 << Layer)
-							: kv.Key.CollidableLayers.value & ~(1 << Layer));
+							: kv.Key.CollidableLayers.value & ~(1 << Layer);
 
 			_native.Clear();
 			Matrix(false);														// walls may have been up this session

@@ -95,9 +95,9 @@ namespace GentlemensVehicles
             _mesh.MarkDynamic();
             gameObject.AddComponent<MeshFilter>().sharedMesh = _mesh;
             _mr = gameObject.AddComponent<MeshRenderer>();
-            Material ci, line;
-            LightTrails.Materials(_mine, out ci, out line);
-            _mr.sharedMaterials = new[] { ci, line };             // submesh 0 = curtain, 1 = bevel band
+            Material body, rim;
+            LightTrails.Materials(_mine, out body, out rim);
+            _mr.sharedMaterials = new[] { body, rim };             // submesh 0 = curtain, 1 = bevel band
             _mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             _mr.receiveShadows = false;
             _lastP = owner.transform.position;
@@ -126,7 +126,7 @@ namespace GentlemensVehicles
                 if (!_mine && _pts.Count >= 3) Rewind(p);
                 // Compared squared: a jump of more than 3 m from the tail starts a new run instead
                 // of drawing one long segment.
-                if (_pts.Count > 0 && (p - _pts[_pts.Count - 1].P).sqrMagnitude > 3f * 3f) start = true;   // moved too fast to trust continuity
+                if (_pts.Count > 0 && (p - _pts[_pts.Count - 1].P).sqrMagnitude > LightCycle.BreakDist * LightCycle.BreakDist) start = true;   // moved too fast to trust continuity
                 // Starting adds two points at p: the first is flagged Break so it links to nothing
                 // older, and the second becomes the tail that follows the bike.
                 if (start || _pts.Count < 2) { Add(p, now, start); Add(p, now, false); }
@@ -137,7 +137,7 @@ namespace GentlemensVehicles
                     var t = _pts[_pts.Count - 1]; t.P = p; t.T = now; _pts[_pts.Count - 1] = t;
                     // Fold runs before the new tail is added, so a sharp reversal can drop the old
                     // middle point first.
-                    if ((p - _pts[_pts.Count - 2].P).sqrMagnitude >= .3f * .3f) { Fold(p); Add(p, now, false); }
+                    if ((p - _pts[_pts.Count - 2].P).sqrMagnitude >= LightCycle.SampleDist * LightCycle.SampleDist) { Fold(p); Add(p, now, false); }
                 }
             }
             // Falling edge: _stopAt feeds Finished, and the fizz plays at the last point, or at
@@ -149,7 +149,7 @@ namespace GentlemensVehicles
             }
             _wasEmitting = emit;
             // Points live three seconds.
-            while (_pts.Count >= 2 && now - _pts[1].T > 3f) RemoveFirst();
+            while (_pts.Count >= 2 && now - _pts[1].T > LightCycle.Life) RemoveFirst();
             // A lone leftover point can form no segment, so it is cleared once emission is off,
             // which lets Finished turn true.
             if (_pts.Count == 1 && !emit) RemoveFirst();
@@ -236,7 +236,7 @@ namespace GentlemensVehicles
         // Full height until the last 0.6 s of a point's life, then sinking
         // into the floor. Build(), UpdateColliders() and Touch() share it so
         // the visible edge and the collision edge agree.
-        float Rise(int i, float now) { return Mathf.Clamp01((_pts[i].T + 3f - now) / .6f); }
+        float Rise(int i, float now) { return Mathf.Clamp01((_pts[i].T + LightCycle.Life - now) / LightCycle.Sink); }
         /// <summary>
         /// Point i starts a segment only if a next point exists and that point does not open a new
         /// run.
@@ -254,7 +254,7 @@ namespace GentlemensVehicles
                 bool has = live && Segment(i);
                 // The wall height is the lower of the two end heights, so a segment sinks as soon
                 // as its older end does.
-                float h = has ? 1f * Mathf.Min(Rise(i, now), Rise(i + 1, now)) : 0f;
+                float h = has ? LightCycle.Height * Mathf.Min(Rise(i, now), Rise(i + 1, now)) : 0f;
                 Vector3 a = _pts[i].P, b = _pts[i + 1].P;
                 Vector3 d = b - a; d.y = 0f;
                 // Walls under 0.15 m tall, or under 5 cm long in XZ (0.0025 is 0.05 squared), have
@@ -281,7 +281,7 @@ namespace GentlemensVehicles
                 bc.transform.rotation = Quaternion.LookRotation(d.normalized, Vector3.up);
                 // 0.2 m thick; the height also spans the drop between the ends, and the 0.1 m
                 // extra length makes neighbouring boxes overlap.
-                bc.size = new Vector3(.2f, h + Mathf.Abs(a.y - b.y), d.magnitude + .1f);
+                bc.size = new Vector3(LightCycle.ColThick, h + Mathf.Abs(a.y - b.y), d.magnitude + .1f);
             }
         }
 
@@ -314,7 +314,7 @@ namespace GentlemensVehicles
             for (int i = 0; i + 1 < _pts.Count; i++)
             {
                 if (!Segment(i)) continue;
-                float hh = 1f * Mathf.Min(Rise(i, now), Rise(i + 1, now));
+                float hh = LightCycle.Height * Mathf.Min(Rise(i, now), Rise(i + 1, now));
                 if (hh < .15f) continue;
                 Vector3 a = _pts[i].P, b = _pts[i + 1].P;
                 float lo = Mathf.Min(a.y, b.y), hi = Mathf.Max(a.y, b.y) + hh;
@@ -332,7 +332,7 @@ namespace GentlemensVehicles
                 // 0.5; d 0.4 gives rr 0.3, root 0.4, so dip is the lower y + 0.1.
                 float dip = Mathf.Min(prev.y, p.y) + r - Mathf.Sqrt(r * r - rr * rr);
                 // Outside the core, the mover only has to be below the wall top by 0.25 m.
-                if (d <= core ? dip > hi - .05f : Mathf.Min(prev.y, p.y) > hi - .25f) continue;
+                if (d <= core ? dip > hi - .05f : Mathf.Min(prev.y, p.y) > hi - LightCycle.GapBelowTop) continue;
                 best = d; hit = true;
                 var dir = c1 - c2;
                 // When the swept path meets the segment, the closest-point direction is zero. The
@@ -411,14 +411,14 @@ namespace GentlemensVehicles
                 Vector3 d = b - a; d.y = 0f;
                 if (d.sqrMagnitude < 1e-6f) continue;
                 Vector3 side = Vector3.Cross(Vector3.up, d.normalized) * half;
-                float ra = 1f * Rise(i, now), rb = 1f * Rise(i + 1, now);
+                float ra = LightCycle.Height * Rise(i, now), rb = LightCycle.Height * Rise(i + 1, now);
                 if (ra < .01f && rb < .01f) continue;
                 // The foot sits 2 cm above the points, and the top is at the rise height but never
                 // below the foot.
                 Vector3 bl = a + Vector3.up * .02f, br = b + Vector3.up * .02f, tl = a + Vector3.up * Mathf.Max(.02f, ra), tr = b + Vector3.up * Mathf.Max(.02f, rb);
                 // v at the top ends is 0 for a full wall and grows toward 1 as the wall sinks; the
                 // top edge always gets v = 1.
-                float va = 1f - ra / 1f, vb = 1f - rb / 1f;
+                float va = 1f - ra / LightCycle.Height, vb = 1f - rb / LightCycle.Height;
                 Quad(_tb, bl + side, br + side, tr + side, tl + side, va, vb);
                 // The back face uses reversed vertex order, so both sides face outward.
                 Quad(_tb, br - side, bl - side, tl - side, tr - side, vb, va);
