@@ -220,7 +220,7 @@ namespace GentlemensVehicles
                     _live[i]._peelAt = -1f;
                     // A new press times and sounds from its own start.
                     _live[i]._t = 0f;
-                    _live[i]._flapPlayed = _live[i]._peelPlayed = false;
+                    _live[i]._flatPlayed = _live[i]._peelPlayed = false;
                     return;
                 }
             // A new holder for each victim. Init adds it to _live, so the next Begin finds it.
@@ -279,7 +279,7 @@ namespace GentlemensVehicles
         private float _t;
 
         // Each beat plays once per press: Begin clears the two sound flags for a new one.
-        private bool _flapPlayed;
+        private bool _flatPlayed;
         private bool _peelPlayed;
         private bool _logged;
 
@@ -489,16 +489,16 @@ namespace GentlemensVehicles
             if (_c == null) { Object.Destroy(gameObject); return; }
             _t += Time.deltaTime;
             // One thud, shortly after the press begins.
-            if (!_flapPlayed && _t > 0.12f)
+            if (!_flatPlayed && _t > 0.12f)
             {
-                _flapPlayed = true;
+                _flatPlayed = true;
                 Sfx.Play("sounds/steamroller_flat.wav", _feet + Vector3.up * 0.2f, 0.9f, Random.Range(0.95f, 1.1f));
             }
             // Stood back up once, not once per frame of the tail.
             if (_peelAt < 0f && _t > 0.2f)
             {
                 // The pin is gone, or the 4 s backstop ran out: start springing back.
-                if (!StillPinned() || _t > 4f) _peelAt = _t;
+                if (!StillPinned() || _t > MaxFlat) _peelAt = _t;
             }
             // Ragdoll state for this frame, read only to decide whether the peel sound plays.
             bool rag = false;

@@ -94,8 +94,8 @@ namespace GentlemensVehicles
         public static readonly VehicleSpec Spec = new VehicleSpec
         {
             Tag = "steamroller",
-            Duration = 12f,
-            MaxSpeed = 6f,
+            Duration = Steamroller.Duration,
+            MaxSpeed = Steamroller.MaxSpeed,
             CentreHeight = -0.07f,
             Radius = 0.98f,
             Mass = 10f,
@@ -524,7 +524,7 @@ namespace GentlemensVehicles
             // Steeper ground is capped: world up is turned 35° toward n, so a 50° slope is
             // reported as 35°.
             if (Vector3.Angle(n, Vector3.up) > Steamroller.MaxTilt)
-                n = Vector3.RotateTowards(Vector3.up, n, 35f * Mathf.Deg2Rad, 0f);
+                n = Vector3.RotateTowards(Vector3.up, n, Steamroller.MaxTilt * Mathf.Deg2Rad, 0f);
             return true;
         }
 
@@ -586,7 +586,7 @@ namespace GentlemensVehicles
             // The box spans local z from the drum centre at 1.54 out to h, y from -0.69 to 0.98,
             // and 1.6 m across. At 6 m/s, h = 3.21, so the centre sits at z 2.375 with a
             // half-depth of 0.835; at rest it reaches only to 2.31.
-            float h = 2.31f + f * 0.15f;
+            float h = 2.31f + f * Steamroller.BreakLead;
             float lo = -0.69f;
             float hi = 0.98f;
             var centre = transform.TransformPoint(new Vector3(0, (lo + hi) / 2f, (front + h) / 2f));
