@@ -84,9 +84,9 @@ namespace AGDKit
             oc.ApplyOverrides(pairs);
             // Unknown slot names are only warned about after the overrides have been applied. They
             // never stop the controller from being returned.
-            foreach (var name2 in slots.Keys)
-                if (!pairs.Any(p => p.Key != null && p.Key.name == name2))
-                    Kit.Warn("Anim.Override: unknown slot " + name2);
+            foreach (var slot in slots.Keys)
+                if (!pairs.Any(p => p.Key != null && p.Key.name == slot))
+                    Kit.Warn("Anim.Override: unknown slot " + slot);
             return oc;
         }
     }

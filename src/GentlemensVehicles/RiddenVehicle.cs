@@ -583,7 +583,7 @@ namespace GentlemensVehicles
                 float reach = Reach(o);
                 // Reach is the two radii plus the larger ClashGap: radii of 0.6 and 0.8 with gaps
                 // of 0.2 and 0.3 give 1.7.
-                Vector3 oc = o.Centre, prev; Vector3 disp = oc - c;
+                Vector3 prev; Vector3 disp = o.Centre - c;
                 if (!_lastRel.TryGetValue(o, out prev)) prev = disp;
                 _lastRel[o] = disp;
                 Vector3 rel = disp - prev;
@@ -702,7 +702,7 @@ namespace GentlemensVehicles
             {
                 foreach (var s in _rider.statusEffectController.StatusEffects.Collection)
                     if (s != null && s.Effect == StatusEffectController.StatusEffect.Vehicle
-                        && s.Owner != (Object)_sv) return true;
+                        && s.Owner != _sv) return true;
             }
             catch (Exception) { }
             return false;
@@ -809,8 +809,8 @@ namespace GentlemensVehicles
                 if (o == null || o == this || o.GetInstanceID() < GetInstanceID()) continue;
                 float reach = Reach(o);
                 if ((o.Centre - Centre).sqrMagnitude > reach * reach) continue;
-                float nextT;
-                if (_lastBonk.TryGetValue(o, out nextT) && Time.time - nextT < 0.4f) continue;
+                float last;
+                if (_lastBonk.TryGetValue(o, out last) && Time.time - last < 0.4f) continue;
                 _lastBonk[o] = Time.time;
                 // Example: a peak difference of 6 m/s gives a volume of 0.5; the volume is clamped
                 // to 0.4..1. On equal masses, this ride's sound is used.
@@ -866,7 +866,7 @@ namespace GentlemensVehicles
                 var o = All[i];
                 if (o == null || o == this || o._ending) continue;
                 float reach = Reach(o);
-                Vector3 oc = o.Centre, prev, disp = oc - Centre;
+                Vector3 prev, disp = o.Centre - Centre;
                 if (!_ownRel.TryGetValue(o, out prev)) prev = disp;
                 _ownRel[o] = disp;
                 Vector3 rel = disp - prev;

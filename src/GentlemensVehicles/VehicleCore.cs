@@ -155,8 +155,7 @@ namespace GentlemensVehicles
         public static CoreCharacterController RiderOf(UnityEngine.Object vehicle, out int statusId)
         {
             statusId = -1;
-            CoreCharacterController[] chars = Chars();
-            foreach (CoreCharacterController c in chars)
+            foreach (CoreCharacterController c in Chars())
             {
                 if (c == null || c.statusEffectController == null) continue;
                 try
