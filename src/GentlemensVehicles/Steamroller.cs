@@ -261,7 +261,7 @@ namespace GentlemensVehicles
         /// Centre against Crushes.
         /// </summary>
         public override Vector3 Centre =>
-            transform.TransformPoint(new Vector3(0, Spec.CentreHeight, Steamroller.FootH));
+            transform.TransformPoint(new Vector3(0, Spec.CentreHeight, 0.77f));
         // Crushes what lies ahead of the drum centre, within the drum's reach.
         public override bool Crushes(Vector3 point)
         {
